@@ -70,8 +70,8 @@ namespace MSSConvertTRF
                 cDefinitions.pLoadMSSVersions(cDatabase.Def_Database);
                 Thread.Sleep(150);
                 // The version string from the command line must match a VSVersion row exactly.
-                // When nothing matches, this returns false without setting iErrorCode, and the
-                // caller ends the process.
+                // When nothing matches, this returns false, and the caller ends the process with
+                // code 1.
                 DataView dvVersion = new DataView(cDefinitions.dtMSSVersions, "VSVersion = " + cStrings.sysQuotedStr(sMSSProductVersion), "", DataViewRowState.CurrentRows);
                 if (dvVersion.Count == 0)
                 {
@@ -145,6 +145,7 @@ namespace MSSConvertTRF
             // without definitions and a back-office connection.
             if (!pConnectAndLoadConfigurations()) 
             {
+                 cDatabase.iErrorCode = 1;
                  pEndProcess();
             }
 
@@ -300,6 +301,7 @@ namespace MSSConvertTRF
 
             // Kills, deletes, adds and updates are applied in that order within one transaction.
             // They are committed together, or all rolled back when any step throws.
+            cDatabase.Drv_CreateKillUpdDelStruct();
             cDatabase.Trf_Database.BeginTransaction();
             try
             {
