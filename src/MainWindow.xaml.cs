@@ -298,6 +298,12 @@ namespace MSSConvertTRF
                 cDatabase.Trf_Connect(sPCPath + sSDFFileName, "Error connecting to TRF database", false, true);
             }
             
+            //A database that cannot be opened (another key) ends the run with code 2. The text files stay.
+            if (!cDatabase.Trf_Database.bConnected)
+            {
+                cDatabase.iErrorCode = 2;
+                pEndProcess();
+            }
 
             // Kills, deletes, adds and updates are applied in that order within one transaction.
             // They are committed together, or all rolled back when any step throws.
@@ -352,17 +358,21 @@ namespace MSSConvertTRF
             {
                 cDatabase.pWriteException("Error copy empty file to terminal folder: " + myerr.Message);
                 // On rollback, the database keeps its previous contents but is still moved back to
-                // ToPDA below.
+                // ToPDA below. The run ends with code 2 and the text files stay for the next run.
                 cDatabase.Trf_Database.RollbackTransaction();
+                cDatabase.iErrorCode = 2;
             }
             finally
             {
                 cDatabase.Trf_Database.CloseDatabase();
 
-                //deletes all files
-                foreach (string stFile in szTRFABFiles)
+                //deletes all files, once their changes are committed
+                if (cDatabase.iErrorCode == 0)
                 {
-                    File.Delete(stFile);
+                    foreach (string stFile in szTRFABFiles)
+                    {
+                        File.Delete(stFile);
+                    }
                 }
             }
 
@@ -1287,8 +1297,9 @@ namespace MSSConvertTRF
             // Environment.Exit ends the process here, so this method never returns to its caller.
             // Every call site that follows a failure relies on this: code after a pEndProcess call
             // only runs on the success path. The exit code is whatever iErrorCode holds at this
-            // point. This file sets 1 for a loading failure, 2 for a bad text file, 5 for a failed
-            // move back to the terminal folder and 99 for a failed conversion to PC.
+            // point. This file sets 1 for a loading failure, 2 for a text file not loaded or
+            // applied, 5 for a failed move back to the terminal folder and 99 for a failed
+            // conversion to PC.
             Environment.Exit(cDatabase.iErrorCode);
         }
 
