@@ -349,7 +349,7 @@ namespace MSSConvertTRF
                 StringBuilder sbInsertRows = new StringBuilder();
                 foreach (DataRow rDelRow in cDatabase.TRFDataSet.Tables["FUPDATE"].Rows)
                 {
-                    cDatabase.Trf_WriteUdates(rDelRow, ref sMsg, 0, null, "", ref sbInsertRows, ref iTotalInserts);
+                    cDatabase.Trf_WriteUpdates(rDelRow, ref sMsg, 0, null, "", ref sbInsertRows, ref iTotalInserts);
                 }
                 // Commit happens only if every kill, delete, add and update succeeded.
                 cDatabase.Trf_Database.CommitTransaction();

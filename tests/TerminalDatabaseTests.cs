@@ -71,15 +71,15 @@ namespace MSSLibrary.Tests
         }
 
         [Fact]
-        public void Trf_WriteUdates_SetsTheField_AndRefusesAnUndefinedOne()
+        public void Trf_WriteUpdates_SetsTheField_AndRefusesAnUndefinedOne()
         {
             pWriteTwoDEC();
             string sMsg = "";
             int iTotalInserts = 0;
             StringBuilder sbInsertRows = new StringBuilder();
 
-            Assert.True(cDatabase.Trf_WriteUdates(pRecordRow("DEC", "A;2", "DECTOT", "20.5"), ref sMsg, 0, null, "", ref sbInsertRows, ref iTotalInserts));
-            Assert.False(cDatabase.Trf_WriteUdates(pRecordRow("DEC", "A;1", "DECXXX", "1"), ref sMsg, 0, null, "", ref sbInsertRows, ref iTotalInserts));
+            Assert.True(cDatabase.Trf_WriteUpdates(pRecordRow("DEC", "A;2", "DECTOT", "20.5"), ref sMsg, 0, null, "", ref sbInsertRows, ref iTotalInserts));
+            Assert.False(cDatabase.Trf_WriteUpdates(pRecordRow("DEC", "A;1", "DECXXX", "1"), ref sMsg, 0, null, "", ref sbInsertRows, ref iTotalInserts));
             Assert.Contains("DECXXX", sMsg);
 
             DataTable dtRows = pQuery("SELECT DECTOT FROM MSDEC ORDER BY DECNDC");

@@ -260,7 +260,7 @@ namespace MSSDatabase
         /// does not define Field or its keys. The last five parameters are kept as the callers
         /// pass them: no file says what they hold.
         /// </summary>
-        public static bool Trf_WriteUdates(DataRow rUpdRow, ref string sMsg, int iOption, object oOption, string sOption, ref StringBuilder sbInsertRows, ref int iTotalInserts)
+        public static bool Trf_WriteUpdates(DataRow rUpdRow, ref string sMsg, int iOption, object oOption, string sOption, ref StringBuilder sbInsertRows, ref int iTotalInserts)
         {
             string sTableName = rUpdRow["Table"].ToString();
             string sField = rUpdRow["Field"].ToString();
