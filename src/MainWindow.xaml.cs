@@ -167,7 +167,7 @@ namespace MSSConvertTRF
         {            
             string sPDAPath, sPCPath, sMsg;
             string sTRFFileA_B;
-            int iCcounter;
+            int iCounter;
             string sSDFFileName;
             string sSDFJournalFileName;
 
@@ -201,11 +201,11 @@ namespace MSSConvertTRF
             sTRFFileA_B = "TRF_A_B.TXT";
 
             //Create a backup of this file in the path
-            iCcounter = 0;
+            iCounter = 0;
             // Up to three attempts, with 500 ms after each failed move. A successful move sets the
             // counter to 3, and the increment then makes it 4, which ends the loop. When the file
             // is absent, the loop runs three quick passes without sleeping.
-            while (iCcounter < 3)
+            while (iCounter < 3)
             {
                 try
                 {
@@ -215,13 +215,13 @@ namespace MSSConvertTRF
                         // still sitting in ToPDA from an earlier run is therefore merged again
                         // with the pending files instead of being lost.
                         File.Move(sPDAPath + sTRFFileA_B, sPCPath + "TRF_A_B_" + cConversions.sysDateToStringStamp(DateTime.Now, false) + ".TXT");
-                        iCcounter = 3;
+                        iCounter = 3;
                     }
-                    iCcounter = iCcounter + 1;
+                    iCounter = iCounter + 1;
                 }
                 catch
                 {
-                    iCcounter = iCcounter + 1;
+                    iCounter = iCounter + 1;
                     Thread.Sleep(500);
                 }
             }
@@ -250,23 +250,23 @@ namespace MSSConvertTRF
             }
 
             //Move database file from PDA folder to PC folder, so it can be updated with new information
-            iCcounter = 0;
+            iCounter = 0;
             // Same three-attempt retry as above. The database is pulled out of ToPDA so the
             // terminal cannot take it while it is being changed.
-            while (iCcounter < 3)
+            while (iCounter < 3)
             {
                 try
                 {
                     if (File.Exists(sPDAPath + sSDFFileName))
                     {
                         File.Move(sPDAPath + sSDFFileName, sPCPath + sSDFFileName);
-                        iCcounter = 3;
+                        iCounter = 3;
                     }
-                    iCcounter = iCcounter + 1;
+                    iCounter = iCounter + 1;
                 }
                 catch
                 {
-                    iCcounter = iCcounter + 1;
+                    iCounter = iCounter + 1;
                     Thread.Sleep(500);
                 }
             }
@@ -653,7 +653,7 @@ namespace MSSConvertTRF
         {   
             string sPDAPath, sPCPath, sMsg;
             string sTRFFileB_A;
-            int ICounter;
+            int iCounter;
 
             sPDAPath = cDatabase.SyncroPath + "\\TR" + cDatabase.iSyncTerminal.ToString("D4") + "\\ToPC\\";
             sPCPath = cDatabase.SyncroPath + "\\TR" + cDatabase.iSyncTerminal.ToString("D4") + "\\";
@@ -661,8 +661,8 @@ namespace MSSConvertTRF
             sTRFFileB_A = "TRF_B_A.TXT";
 
             //Copy TRF_B_A.TXT from PDA folder to PC folder. If it exists, merge with other (not processed one)
-            ICounter = 0;
-            while (ICounter < 3)
+            iCounter = 0;
+            while (iCounter < 3)
             {
                 try
                 {
@@ -671,13 +671,13 @@ namespace MSSConvertTRF
                     if (File.Exists(sPDAPath + sTRFFileB_A))
                     {
                         File.Move(sPDAPath + sTRFFileB_A, sPCPath + sTRFFileB_A);
-                        ICounter = 3;
+                        iCounter = 3;
                     }
-                    ICounter = ICounter + 1;
+                    iCounter = iCounter + 1;
                 }
                 catch 
                 {
-                    ICounter = ICounter + 1;
+                    iCounter = iCounter + 1;
                     Thread.Sleep(500);
                 }
             }
@@ -708,21 +708,21 @@ namespace MSSConvertTRF
             for (int jj = 0; jj <= (szTRFBAFiles.Length - 1); jj++)
             {
                 //First, copy all SDF files from PDA to PC folder
-                ICounter = 0;
-                while (ICounter < 3)
+                iCounter = 0;
+                while (iCounter < 3)
                 {
                     try
                     {
                         if (File.Exists(szTRFBAFiles[jj]))
                         {
                             File.Move(szTRFBAFiles[jj], sPCPath + Path.GetFileName(szTRFBAFiles[jj]));
-                            ICounter = 3;
+                            iCounter = 3;
                         }
-                        ICounter = ICounter + 1;
+                        iCounter = iCounter + 1;
                     }
                     catch
                     {
-                        ICounter = ICounter + 1;
+                        iCounter = iCounter + 1;
                         Thread.Sleep(500);
                     }
                 }
@@ -792,24 +792,24 @@ namespace MSSConvertTRF
             }
 
             //Move TRF_B_A.TXT from PC folder to PDA folder. If it exists, merge with other (not processed one)
-            ICounter = 0;
+            iCounter = 0;
             // The combined file goes back to ToPC. If a new TRF_B_A.TXT has appeared there
             // meanwhile, the move fails three times and the file stays in the PC folder, where the
             // next run appends to it.
-            while (ICounter < 3)
+            while (iCounter < 3)
             {
                 try
                 {
                     if (File.Exists(sPCPath + sTRFFileB_A))
                     {
                         File.Move(sPCPath + sTRFFileB_A, sPDAPath + sTRFFileB_A);
-                        ICounter = 3;
+                        iCounter = 3;
                     }
-                    ICounter = ICounter + 1;
+                    iCounter = iCounter + 1;
                 }
                 catch 
                 {
-                    ICounter = ICounter + 1;
+                    iCounter = iCounter + 1;
                     Thread.Sleep(500);
                 }
             }
