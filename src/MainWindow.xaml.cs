@@ -313,9 +313,9 @@ namespace MSSConvertTRF
             {
                 // Each killed table name is recorded once in FKILL. INSERT OR REPLACE keeps a
                 // repeated kill from failing.
-                foreach (DataRow rDelRow in cDatabase.TRFDataSet.Tables["FKILL"].Rows)
+                foreach (DataRow rKillRow in cDatabase.TRFDataSet.Tables["FKILL"].Rows)
                 {
-                    cDatabase.Trf_Database.ExecuteNonQuery("INSERT OR REPLACE INTO FKILL VALUES(" + cStrings.sysQuotedStr(rDelRow[0].ToString()) + ")");
+                    cDatabase.Trf_Database.ExecuteNonQuery("INSERT OR REPLACE INTO FKILL VALUES(" + cStrings.sysQuotedStr(rKillRow[0].ToString()) + ")");
                 }
 
                 foreach (DataRow rDelRow in cDatabase.TRFDataSet.Tables["FDELETE"].Rows)
@@ -347,9 +347,9 @@ namespace MSSConvertTRF
                 //Treat updates                        
                 int iTotalInserts = 0;
                 StringBuilder sbInsertRows = new StringBuilder();
-                foreach (DataRow rDelRow in cDatabase.TRFDataSet.Tables["FUPDATE"].Rows)
+                foreach (DataRow rUpdRow in cDatabase.TRFDataSet.Tables["FUPDATE"].Rows)
                 {
-                    cDatabase.Trf_WriteUpdates(rDelRow, ref sMsg, 0, null, "", ref sbInsertRows, ref iTotalInserts);
+                    cDatabase.Trf_WriteUpdates(rUpdRow, ref sMsg, 0, null, "", ref sbInsertRows, ref iTotalInserts);
                 }
                 // Commit happens only if every kill, delete, add and update succeeded.
                 cDatabase.Trf_Database.CommitTransaction();
@@ -1167,7 +1167,7 @@ namespace MSSConvertTRF
                     DataView dvFieldsFromTableC = new DataView(cDefinitions.dtFieldsDefs, "FDVersion = " + cStrings.sysQuotedStr(sMSSProductVersion) + " AND FDTableID = 'SRV'", "FDIdx", DataViewRowState.CurrentRows);
                     DataView dvFieldsFromTableS = new DataView(cDefinitions.dtFieldsDefs, "FDVersion = " + cStrings.sysQuotedStr(sMSSProductVersion) + " AND FDTableID = 'SEQ'", "FDIdx", DataViewRowState.CurrentRows);
                     DataView dvFieldsFromTableF = new DataView(cDefinitions.dtFieldsDefs, "FDVersion = " + cStrings.sysQuotedStr(sMSSProductVersion) + " AND FDTableID = 'SCL'", "FDIdx", DataViewRowState.CurrentRows);
-                    DataView dvFieldsFromTableFoc = new DataView(cDefinitions.dtFieldsDefs, "FDVersion = " + cStrings.sysQuotedStr(sMSSProductVersion) + " AND FDTableID = 'FOT'", "FDIdx", DataViewRowState.CurrentRows);
+                    DataView dvFieldsFromTableFot = new DataView(cDefinitions.dtFieldsDefs, "FDVersion = " + cStrings.sysQuotedStr(sMSSProductVersion) + " AND FDTableID = 'FOT'", "FDIdx", DataViewRowState.CurrentRows);
                     DataView dvFieldsFromTableI = new DataView(cDefinitions.dtFieldsDefs, "FDVersion = " + cStrings.sysQuotedStr(sMSSProductVersion) + " AND FDTableID = 'SIT'", "FDIdx", DataViewRowState.CurrentRows);
                     DataView dvFieldsFromTableM = new DataView(cDefinitions.dtFieldsDefs, "FDVersion = " + cStrings.sysQuotedStr(sMSSProductVersion) + " AND FDTableID = 'SMT'", "FDIdx", DataViewRowState.CurrentRows);
                     DataView dvFieldsFromTableN = new DataView(cDefinitions.dtFieldsDefs, "FDVersion = " + cStrings.sysQuotedStr(sMSSProductVersion) + " AND FDTableID = 'SLN'", "FDIdx", DataViewRowState.CurrentRows);
@@ -1198,9 +1198,9 @@ namespace MSSConvertTRF
                             // line 0. That keeps them apart from the per-line FOT rows written
                             // under purchase documents.
                             sFilter = "FOTEXR = " + cStrings.sysQuotedStr(rDataRow["SRVEXR"].ToString()) + " AND FOTTPD = 'SRVC' AND FOTSER = " + cStrings.sysQuotedStr(rDataRow["SRVSER"].ToString()) + " AND FOTNDC = " + rDataRow["SRVNDC"].ToString() + " AND FOTLIN = 0";
-                            foreach (DataRow rOtherDataFoort in cDatabase.TRFDataSet.Tables["FOT"].Select(sFilter))
+                            foreach (DataRow rFotDataRow in cDatabase.TRFDataSet.Tables["FOT"].Select(sFilter))
                             {
-                                swTRFFile.WriteLine(cDatabase.pCreateTRFLine(dvFieldsFromTableFoc, "A", "FOT", rOtherDataFoort, 0, false));
+                                swTRFFile.WriteLine(cDatabase.pCreateTRFLine(dvFieldsFromTableFot, "A", "FOT", rFotDataRow, 0, false));
                             }
                         }
 
