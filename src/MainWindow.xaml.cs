@@ -117,16 +117,16 @@ namespace MSSConvertTRF
                 // Arguments are read by fixed position, and element 0 is the executable path.
                 // Positions 2 and 5 are never read. With fewer than five elements, the indexing
                 // throws, and the catch below logs the error and exits with code 1.
-                sOperation = Environment.GetCommandLineArgs()[1].ToString().ToUpper();
+                sOperation = Environment.GetCommandLineArgs()[1].ToUpper();
                 // The terminal number must parse as an int. It later becomes the folder name
                 // padded to four digits, so 7 gives "TR0007".
-                cDatabase.iSyncTerminal = int.Parse(Environment.GetCommandLineArgs()[3].ToString());
-                sMSSProductVersion = Environment.GetCommandLineArgs()[4].ToString();
+                cDatabase.iSyncTerminal = int.Parse(Environment.GetCommandLineArgs()[3]);
+                sMSSProductVersion = Environment.GetCommandLineArgs()[4];
                 // The user argument is optional, and the array needs at least seven elements to
                 // reach index 6.
                 if (Environment.GetCommandLineArgs().Length > 6)
                 {
-                    cDatabase.sUser = Environment.GetCommandLineArgs()[6].ToString();
+                    cDatabase.sUser = Environment.GetCommandLineArgs()[6];
                 }
 
                 //We only have a version for each browse mode
@@ -696,11 +696,11 @@ namespace MSSConvertTRF
             string[] szTRFBAFiles;
             if (bEncrypted)
             {
-                szTRFBAFiles = System.IO.Directory.GetFiles(sPDAPath, "ETRF_B_A_*.SDF", SearchOption.TopDirectoryOnly);
+                szTRFBAFiles = Directory.GetFiles(sPDAPath, "ETRF_B_A_*.SDF", SearchOption.TopDirectoryOnly);
             }
             else
             {
-                szTRFBAFiles = System.IO.Directory.GetFiles(sPDAPath, "TRF_B_A_*.SDF", SearchOption.TopDirectoryOnly);
+                szTRFBAFiles = Directory.GetFiles(sPDAPath, "TRF_B_A_*.SDF", SearchOption.TopDirectoryOnly);
             }
 
             // Each uploaded database is moved to the PC folder with the same three-attempt retry
@@ -735,11 +735,11 @@ namespace MSSConvertTRF
             {
                 // The PC folder is listed again, which also picks up databases left there by an
                 // earlier failed run.
-                szTRFBAFiles = System.IO.Directory.GetFiles(sPCPath, "ETRF_B_A_*.SDF", SearchOption.TopDirectoryOnly);
+                szTRFBAFiles = Directory.GetFiles(sPCPath, "ETRF_B_A_*.SDF", SearchOption.TopDirectoryOnly);
             }
             else
             {
-                szTRFBAFiles = System.IO.Directory.GetFiles(sPCPath, "TRF_B_A_*.SDF", SearchOption.TopDirectoryOnly);
+                szTRFBAFiles = Directory.GetFiles(sPCPath, "TRF_B_A_*.SDF", SearchOption.TopDirectoryOnly);
             }
 
             for (int jj = 0; jj <= (szTRFBAFiles.Length - 1); jj++)
@@ -772,7 +772,7 @@ namespace MSSConvertTRF
 
                     // Append when the text file already exists, so records from every database in
                     // this run, and any leftover file, end up in one file.
-                    swTRFFile = new StreamWriter(sPCPath + sTRFFileB_A, blFileExists, System.Text.Encoding.GetEncoding(cif.TextInfo.ANSICodePage));
+                    swTRFFile = new StreamWriter(sPCPath + sTRFFileB_A, blFileExists, Encoding.GetEncoding(cif.TextInfo.ANSICodePage));
 
                     //Write TRF File using all dataset tables.
                     if (!pWriteTRF())
